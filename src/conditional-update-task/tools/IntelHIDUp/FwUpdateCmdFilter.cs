@@ -81,7 +81,7 @@ class FwUpdateCmdFilter
                 kept.Add(line);
         }
 
-        if (kept.Count > 0) return string.Join("\r\n", kept.ToArray()) + "\r\n";
+        if (kept.Count > 0) return string.Join("\r\n", kept) + "\r\n";
 
         // Target device absent -> report no devices.
         return "";
